@@ -63,8 +63,8 @@ internal sealed class ClientCredentialsTokenProvider(
             // The extra audience parameter is sent only when the normalized request is exactly the
             // single scope "solo.api".
             if (legacyAudience is { } audience && requestedScopes.SequenceEqual(["solo.api"]))
-                request.AdditionalTokenRequestParameters = new Dictionary<string, OpenIddictParameter>
-                { ["legacy_audience"] = audience.ToString() };
+                request = request with { AdditionalTokenRequestParameters = new Dictionary<string, OpenIddictParameter>
+                { ["legacy_audience"] = audience.ToString() } };
             var result = await client.AuthenticateWithClientCredentialsAsync(request);
             if (string.IsNullOrWhiteSpace(result.AccessToken)) throw ButlerOAuthDiagnostic.Create("Butler returned no access token.", options.Value, requestedScopes);
             // A missing expiry counts as already expired, so the token is returned once but the
