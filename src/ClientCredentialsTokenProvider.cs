@@ -76,9 +76,11 @@ internal sealed class ClientCredentialsTokenProvider(
             // A cancelled call surfaces as cancellation rather than being wrapped as a sign-in
             // failure.
             cancellationToken.ThrowIfCancellationRequested();
-            // Transport or discovery failures carry no server error code, so error and description
-            // are passed only for real rejections.
-            var transport = ex.ErrorUri is "urn:solo:butler:discovery" || ex.ErrorUri?.StartsWith("https://documentation.openiddict.com/errors/", StringComparison.Ordinal) == true;
+            // OpenIddict gives each of its errors a documentation URI; ID2147 is a token request that
+            // Butler answered with an OAuth error. Its other errors, transport or discovery failures
+            // among them, carry no server error code, so error and description are passed only for
+            // real rejections.
+            var transport = ex.ErrorUri is "urn:solo:butler:discovery" || ex.ErrorUri?.StartsWith("https://documentation.openiddict.com/errors/", StringComparison.Ordinal) == true && !ex.ErrorUri.EndsWith("/ID2147", StringComparison.Ordinal);
             throw ButlerOAuthDiagnostic.Create(transport ? "Butler transport or discovery request failed." : "Butler rejected the client credentials request.", options.Value, requestedScopes, ex, transport ? null : ex.Error, transport ? null : ex.ErrorDescription);
         }
         catch (Exception ex) when (ex is not OperationCanceledException and not ButlerOAuthException)

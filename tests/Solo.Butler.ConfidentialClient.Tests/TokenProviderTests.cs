@@ -82,4 +82,18 @@ public sealed class TokenProviderTests(ButlerStandIn butler) : IClassFixture<But
         var rejected = await Assert.ThrowsAsync<ButlerDelegationException>(() => wrongSecret.GetRequiredService<IDelegatedTokenProvider>().GetAsync(user, Audience));
         Assert.False(rejected.Retry);
     }
+
+    [Fact]
+    public async Task Rejection_names_Butlers_error_and_transport_failure_names_none()
+    {
+        using var wrongSecret = Build(secret: "wrong");
+        var rejected = await Assert.ThrowsAsync<ButlerOAuthException>(() => wrongSecret.GetRequiredService<IClientCredentialsTokenProvider>().GetAsync("solo.api"));
+        Assert.Contains("rejected", rejected.Message);
+        Assert.Contains("invalid_client", rejected.Message);
+
+        using var closed = Build(authority: ClosedPort());
+        var unreachable = await Assert.ThrowsAsync<ButlerOAuthException>(() => closed.GetRequiredService<IClientCredentialsTokenProvider>().GetAsync("solo.api"));
+        Assert.Contains("transport or discovery", unreachable.Message);
+        Assert.DoesNotContain("error:", unreachable.Message);
+    }
 }
