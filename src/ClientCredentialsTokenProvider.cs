@@ -26,11 +26,11 @@ internal sealed class ClientCredentialsTokenProvider(
         // share one cache key and one request.
         var requestedScopes = scope.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToArray();
-        var by = string.Join(' ', requestedScopes);
+        var normalizedScope = string.Join(' ', requestedScopes);
         var config = options.Value;
         // Authority and client id are in the key, so tokens cached under one options value are not
         // reused after those settings change.
-        var key = $"{config.Authority.AbsoluteUri}|{config.ClientId}|{by}";
+        var key = $"{config.Authority.AbsoluteUri}|{config.ClientId}|{normalizedScope}";
         if (TryGetUsable(key, config.RefreshSkew, out var token)) return token;
 
         // One semaphore per key serializes misses for the same scope set while different scope
