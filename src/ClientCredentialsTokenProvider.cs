@@ -59,10 +59,9 @@ internal sealed class ClientCredentialsTokenProvider(
             {
                 RegistrationId = "Butler", CancellationToken = cancellationToken, Scopes = requestedScopes.ToList()
             };
-            var legacyAudience = options.Value.LegacySoloAudience;
             // The extra audience parameter is sent only when the normalized request is exactly the
             // single scope "solo.api".
-            if (legacyAudience is { } audience && requestedScopes.SequenceEqual(["solo.api"]))
+            if (options.Value.LegacySoloAudience is { } audience && requestedScopes.SequenceEqual(["solo.api"]))
                 request = request with { AdditionalTokenRequestParameters = new Dictionary<string, OpenIddictParameter>
                 { ["legacy_audience"] = audience.ToString() } };
             var result = await client.AuthenticateWithClientCredentialsAsync(request);
